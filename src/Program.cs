@@ -47,7 +47,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool
         {
             Console.WriteLine($"State: {(OcpSmpsFirmwareManagerState)getState()}");
             Console.WriteLine($"Begin: {begin()}");
-            for (uint id = 0; id * BlockSize < image.Length; id++)
+            uint id;
+            for (id = 0; id * BlockSize < image.Length; id++)
             {
                 int offset = (int)id * BlockSize;
                 if (!addBlock(id, image[offset..Math.Min(offset + BlockSize, image.Length)]))
@@ -56,7 +57,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool
                     return 1;
                 }
             }
-            Console.WriteLine($"Add data: {(image.Length + BlockSize - 1) / BlockSize} blocks");
+            Console.WriteLine($"Add data: {id} blocks");
             Console.WriteLine($"Verify: {verify()}");
             Console.WriteLine($"End: {end()}");
 

@@ -147,9 +147,15 @@ namespace Oca.Ocf
         {
             byte[] request = [paramCount, .. parameters.Select(value => (byte)value)];
             byte[] answer = DeviceLink.Send(sessionID.Address, (byte)methodID.Index, request, true);
-            respParamCount = answer == null ? (byte)0 : answer[1];
-            respParameters = answer == null ? [] : answer[2..].Select(value => (OcaUint8)value).ToArray();
-            return answer == null ? OcaStatus.Timeout : (OcaStatus)answer[0];
+            if (answer == null)
+            {
+                respParamCount = 0;
+                respParameters = [];
+                return OcaStatus.Timeout;
+            }
+            respParamCount = answer[1];
+            respParameters = answer[2..].Select(value => (OcaUint8)value).ToArray();
+            return (OcaStatus)answer[0];
         }
     }
 }
