@@ -101,9 +101,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
             OcaUint8 respParamCount;
             OcaUint8[] respParameters;
 
-            // An empty parameter buffer is sent here, even though the declared parameter count is
-            // 1.
-            OcaStatus result = CommandHandlerController.SendCommandWithResponse(SessionID, TargetONo, methodID, 1, new OcaUint8[0] , out respParamCount, out respParameters);
+            // End takes no parameters, so the parameter count is 0 and the buffer is empty.
+            OcaStatus result = CommandHandlerController.SendCommandWithResponse(SessionID, TargetONo, methodID, 0, new OcaUint8[0] , out respParamCount, out respParameters);
             return result;
         }
 

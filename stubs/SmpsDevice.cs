@@ -83,7 +83,8 @@ namespace Stubs
                     state = Crc32.HashToUInt32(image.ToArray()) == crc ? Received : Error;
                     return state == Received ? ok : [(byte)OcpStatus.ProcessingFailed, 0];
                 case 6:
-                    if (state != Received)
+                    // End takes no parameters: only a parameter count of 0.
+                    if (state != Received || parameters is not [0])
                         return refused;
                     state = Operational;
                     return ok;
