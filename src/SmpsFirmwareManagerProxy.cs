@@ -14,12 +14,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
         /// Reuses the base proxy's class ID, so these method IDs are addressed to the same firmware
         /// manager object as the base class.
         /// </summary>
-        private static readonly OcpClassID SmpsFIRMWAREMANAGER_CLASSID = ClassID;
+        private static readonly OcpClassID SMPSFIRMWAREMANAGER_CLASSID = ClassID;
 
-        private const byte SmpsFIRMWAREMANAGER_BEGINSmpsIMAGEUPDATE_METHODID = 0x03;
-        private const byte SmpsFIRMWAREMANAGER_ADDSmpsIMAGEDATA_METHODID = 0x04;
-        private const byte SmpsFIRMWAREMANAGER_VERIFYSmpsIMAGE_METHODID = 0x05;
-        private const byte SmpsFIRMWAREMANAGER_ENDSmpsIMAGEUPDATE_METHODID = 0x06;
+        private const byte SMPSFIRMWAREMANAGER_BEGINSMPSIMAGEUPDATE_METHODID = 0x03;
+        private const byte SMPSFIRMWAREMANAGER_ADDSMPSIMAGEDATA_METHODID = 0x04;
+        private const byte SMPSFIRMWAREMANAGER_VERIFYSMPSIMAGE_METHODID = 0x05;
+        private const byte SMPSFIRMWAREMANAGER_ENDSMPSIMAGEUPDATE_METHODID = 0x06;
 
         private const byte GET_STATE = 0x09;
 
@@ -38,7 +38,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
         {
             // A one-byte parameter buffer that stays all zero, because nothing is written into it.
             byte[] parameters = new byte[0x01];
-            OcpMethodID methodID = new OcpMethodID(SmpsFIRMWAREMANAGER_CLASSID, SmpsFIRMWAREMANAGER_BEGINSmpsIMAGEUPDATE_METHODID);
+            OcpMethodID methodID = new OcpMethodID(SMPSFIRMWAREMANAGER_CLASSID, SMPSFIRMWAREMANAGER_BEGINSMPSIMAGEUPDATE_METHODID);
             byte[] response;
 
             OcpStatus result = SendCommandWithResponse(methodID, parameters, out response);
@@ -62,7 +62,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
             writer.Write((ushort)data.Length);
             writer.Write(data, 0, data.Length);
             
-            OcpMethodID methodID = new OcpMethodID(SmpsFIRMWAREMANAGER_CLASSID, SmpsFIRMWAREMANAGER_ADDSmpsIMAGEDATA_METHODID);
+            OcpMethodID methodID = new OcpMethodID(SMPSFIRMWAREMANAGER_CLASSID, SMPSFIRMWAREMANAGER_ADDSMPSIMAGEDATA_METHODID);
 
             OcpStatus result = SendCommandWithResponse(methodID, parameters, out response);
 
@@ -82,7 +82,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
             writer.Write((byte)0x01);
             writer.Write(crc);
             
-            OcpMethodID methodID = new OcpMethodID(SmpsFIRMWAREMANAGER_CLASSID, SmpsFIRMWAREMANAGER_VERIFYSmpsIMAGE_METHODID);
+            OcpMethodID methodID = new OcpMethodID(SMPSFIRMWAREMANAGER_CLASSID, SMPSFIRMWAREMANAGER_VERIFYSMPSIMAGE_METHODID);
             byte[] response;
 
             OcpStatus result = SendCommandWithResponse(methodID, parameters, out response);
@@ -92,7 +92,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
 
         public bool EndSmpsImageData()
         {
-            OcpMethodID methodID = new OcpMethodID(SmpsFIRMWAREMANAGER_CLASSID, SmpsFIRMWAREMANAGER_ENDSmpsIMAGEUPDATE_METHODID);
+            OcpMethodID methodID = new OcpMethodID(SMPSFIRMWAREMANAGER_CLASSID, SMPSFIRMWAREMANAGER_ENDSMPSIMAGEUPDATE_METHODID);
             byte[] parameters = new byte[0x01];
             NetworkBinaryWriter writer = new NetworkBinaryWriter(parameters);
             writer.Write((byte)0x00);
@@ -109,7 +109,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
             // same as a device-reported error.
             OcpSmpsFirmwareManagerState state = OcpSmpsFirmwareManagerState.STATUS_ERROR;
 
-            OcpMethodID methodID = new OcpMethodID(SmpsFIRMWAREMANAGER_CLASSID, GET_STATE);
+            OcpMethodID methodID = new OcpMethodID(SMPSFIRMWAREMANAGER_CLASSID, GET_STATE);
 
             NetworkBinaryWriter writer = new NetworkBinaryWriter(parameters);
             writer.Write((byte)0x00);
