@@ -15,11 +15,11 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
     {
         #region SmpsOCAFirmwareManagerClassDef: { 1.3.3:41000 }
 
-        static OcaUint16 BEGIN_Smps_IMAGE_UPDATE = 3;
-        static OcaUint16 ADD_Smps_IMAGE_DATA = 4;
-        static OcaUint16 VERIFY_Smps_IMAGE_DATA = 5;
-        static OcaUint16 END_Smps_IMAGE_UPDATE = 6;
-        static OcaUint16 GET_Smps_STATE = 9;
+        static OcaUint16 BEGIN_SMPS_IMAGE_UPDATE = 3;
+        static OcaUint16 ADD_SMPS_IMAGE_DATA = 4;
+        static OcaUint16 VERIFY_SMPS_IMAGE_DATA = 5;
+        static OcaUint16 END_SMPS_IMAGE_UPDATE = 6;
+        static OcaUint16 GET_SMPS_STATE = 9;
 
         public static OcaClassID SmpsOCAFirmwareManagerClassID = new OcaClassID(new OcaUint16[]{ 1, 3, 3, 41000 });
 
@@ -34,7 +34,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
             OcaStatus result = OcaStatus.ProcessingFailed;
             // The method level is taken from the class ID's field count, so it follows the depth
             // of the class ID defined above.
-            OcaMethodID methodID = new OcaMethodID(SmpsOCAFirmwareManagerClassID.FieldCount, BEGIN_Smps_IMAGE_UPDATE);
+            OcaMethodID methodID = new OcaMethodID(SmpsOCAFirmwareManagerClassID.FieldCount, BEGIN_SMPS_IMAGE_UPDATE);
             int index = 0;
             OcaWriter writer;
 
@@ -54,7 +54,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
         public OcaStatus AddSmpsImageData(OcaUint32 id, OcaBlob imageData)
         {
             OcaStatus result = OcaStatus.ProcessingFailed;
-            OcaMethodID methodID = new OcaMethodID(SmpsOCAFirmwareManagerClassID.FieldCount, ADD_Smps_IMAGE_DATA);
+            OcaMethodID methodID = new OcaMethodID(SmpsOCAFirmwareManagerClassID.FieldCount, ADD_SMPS_IMAGE_DATA);
             int index = 0;
             OcaWriter writer;
             writer = ((IOcaCommandHandler)CommandHandlerController).GetWriter(SessionID);
@@ -76,7 +76,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
         public OcaStatus VerifySmpsImage(OcaBlob crc)
         {
             OcaStatus result = OcaStatus.ProcessingFailed;
-            OcaMethodID methodID = new OcaMethodID(SmpsOCAFirmwareManagerClassID.FieldCount, VERIFY_Smps_IMAGE_DATA);
+            OcaMethodID methodID = new OcaMethodID(SmpsOCAFirmwareManagerClassID.FieldCount, VERIFY_SMPS_IMAGE_DATA);
             int index = 0;
             OcaWriter writer;
             
@@ -97,7 +97,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
 
         public OcaStatus EndSmpsImageData()
         {
-            OcaMethodID methodID = new OcaMethodID(SmpsOCAFirmwareManagerClassID.FieldCount, END_Smps_IMAGE_UPDATE);
+            OcaMethodID methodID = new OcaMethodID(SmpsOCAFirmwareManagerClassID.FieldCount, END_SMPS_IMAGE_UPDATE);
             OcaUint8 respParamCount;
             OcaUint8[] respParameters;
 
@@ -125,7 +125,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Smps
             // Stays Error when the call fails, when the response does not hold exactly one
             // parameter, or when the read fails.
             OcpSmpsFirmwareManagerState state = OcpSmpsFirmwareManagerState.Error;
-            OcaMethodID methodID = new OcaMethodID(SmpsOCAFirmwareManagerClassID.FieldCount, GET_Smps_STATE);
+            OcaMethodID methodID = new OcaMethodID(SmpsOCAFirmwareManagerClassID.FieldCount, GET_SMPS_STATE);
             OcaUint8 respParamCount;
             OcaUint8[] respParameters;
 
